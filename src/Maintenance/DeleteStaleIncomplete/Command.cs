@@ -1,0 +1,5 @@
+using MediatR;
+
+namespace PublisherBackend.Scans.Maintenance.DeleteStaleIncomplete;
+
+public sealed record Command() : IRequest;
