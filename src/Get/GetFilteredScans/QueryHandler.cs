@@ -31,7 +31,7 @@ public class QueryHandler : IRequestHandler<Query, IQueryable<Scan>>
             .AsQueryable()
             .Where(
                 x => x.PublisherId == request.PublisherId)
-            .Where(x => x.CreationStatus != Scan.ReceiptCreationStatus.NotCreated);
+            .Where(x => x.CreationStatus != ScanCreationStatus.NotCreated);
 
         // The query is returned unexecuted, so callers can page or count it in the database.
         return Task.FromResult(Filter(request, dbScansQuery));
@@ -113,14 +113,12 @@ public class QueryHandler : IRequestHandler<Query, IQueryable<Scan>>
         {
             foreach (var period in GetPeriodsToExcept(request.ScanPeriods.ToList()))
             {
-                // The upper bound here is inclusive, unlike document periods, so a scan created
-                // exactly at a gap's end is excluded.
                 dbScansQuery = dbScansQuery
                     .WhereNot(
                         x =>
                             x.CreatedAt == default
                             || x.CreatedAt >= period.ExceptFrom
-                            && x.CreatedAt <= period.ExceptTo);
+                            && x.CreatedAt < period.ExceptTo);
             }
         }
 

@@ -31,7 +31,7 @@ public record ScanDto(
     DocumentPromo? Promo,
     JObject? Properties,
     JObject? ArbitrageConflict,
-    DocumentDto? Document,
+    GetScans.DocumentPageItem? Document,
     List<Track>? Tracks,
     List<ResultElement>? FraudReports)
 {
@@ -78,7 +78,7 @@ public record ScanDto(
             string.IsNullOrEmpty(dbScan.ArbitrageConflicts)
                 ? null
                 : JObject.Load(new PublisherBackend.Extensions.JsonReader.LowerCasePropertyNameJsonReader(new StringReader(dbScan.ArbitrageConflicts))),
-            DocumentDto.Map(document),
+            GetScans.DocumentPageItem.Map(document),
             tracks,
             fraudReports);
     }

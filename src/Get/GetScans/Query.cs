@@ -1,8 +1,8 @@
+using Core.Antifraud.Models;
 using Core.Contracts;
 using Core.Extensions;
 using MediatR;
 using PublisherBackend.Model.Scans;
-using PublisherBackend.Scans.Get.Extended;
 using System.Linq;
 using System.Text;
 

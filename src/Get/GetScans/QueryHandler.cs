@@ -9,6 +9,7 @@ using PublisherBackend.Scans.Get.GetCashback;
 using PublisherBackend.Scans.Get.GetScans;
 using PublisherBackend.Scans.Get.GetScansFraudReports;
 using PublisherBackend.Storage.Models;
+using Core.Antifraud.Models;
 using Core.Contracts;
 using GetDocumentsBaseQr = Platform.Receipts.Contracts.Qr.GetDocumentsBaseQr;
 using GetByIds = Platform.Receipts.Contracts.Universal.GetByIds;
@@ -22,7 +23,7 @@ namespace PublisherBackend.Scans.Get.GetScans;
 /// </summary>
 public class QueryHandler(
     ICashbackRetriever cashbackRetriever,
-    IMediator mediator)
+    IMediator mediator) : IRequestHandler<Query, IPageableReadOnlyCollection<ScanPageItem>>
 {
     public async Task<IPageableReadOnlyCollection<ScanPageItem>> Handle(
         Query request,

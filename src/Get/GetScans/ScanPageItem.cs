@@ -57,7 +57,7 @@ public record ScanPageItem(
         // An empty or missing promo means no campaigns: the item flag is false and all three
         // totals are empty.
         var campaignsInfo = !string.IsNullOrEmpty(dbScan.Promo)
-            ? JsonConvert.DeserializeObject<ReceiptCampaignsInfo>(dbScan.Promo)
+            ? JsonConvert.DeserializeObject<GetScanById.DocumentPromo>(dbScan.Promo)
             : null;
 
         var hasItemCampaigns = campaignsInfo?.ItemCampaigns.Any(x => x.Codes.Count > 0) == true;

@@ -21,11 +21,11 @@ public sealed class CommandHandler : AsyncRequestHandler<Command>
     {
         var cutoffDateTime = DateTime.UtcNow - TimeSpan.FromMinutes(30);
         var overdueScans = await _dbContext
-            .Scans
+            .PendingScans
             .Where(scan => scan.UpdatedAt <= cutoffDateTime)
             .ToListAsync(cancellationToken);
 
-        _dbContext.Scans.RemoveRange(overdueScans);
+        _dbContext.PendingScans.RemoveRange(overdueScans);
         await _dbContext.SaveChangesAsync(cancellationToken);
     }
 }

@@ -39,7 +39,7 @@ public sealed class CommandHandler : IRequestHandler<Command, Guid>
             Id = Guid.NewGuid(),
             PublisherId = request.PublisherId,
             CustomerId = request.CustomerId,
-            ScanType = ScanType.ForImageSeries,
+            ScanType = ScanType.ImageSeries,
             CreatedAt = DateTime.UtcNow,
             UpdatedAt = DateTime.UtcNow,
             Properties = JsonConvert.SerializeObject(new ScanProperties(ImmutableArray.Create<ScanProperties.Image>(), new List<ScanProperties.Image>(), default))

@@ -53,9 +53,7 @@ public sealed class CommandHandler : IRequestHandler<Command, string>
 
 		var utcNow = DateTimeOffset.UtcNow;
 		Stream imageStream = request.FileStream;
-		// The hh format is 12-hour, so morning and afternoon uploads in the same second share a
-		// prefix; the scan id and image id keep the names distinct.
-		var uploadFileName = $"{utcNow:yyyyMMdd_hhmmss}_{pendingScan.Id:N}_{newImageId}.jpg";
+		var uploadFileName = $"{utcNow:yyyyMMdd_HHmmss}_{pendingScan.Id:N}_{newImageId}.jpg";
 		UploadImage.Locator? uploadResult = null;
 		// Every stored original is JPEG, so other image types are decoded and re-encoded at
 		// quality 90 first.
@@ -87,7 +85,7 @@ public sealed class CommandHandler : IRequestHandler<Command, string>
 			using var img = SKImage.FromBitmap(thumbnailBitmap);
 			using var reencodedData = img.Encode(SKEncodedImageFormat.Jpeg, quality: 90);
 			await using Stream reencodedStream = reencodedData.AsStream();
-			var thumbnailFileName = $"{utcNow:yyyyMMdd_hhmmss}_{pendingScan.Id:N}_{newImageId}.100x.jpg";
+			var thumbnailFileName = $"{utcNow:yyyyMMdd_HHmmss}_{pendingScan.Id:N}_{newImageId}.100x.jpg";
 			_ = await _mediator.Send(new Scans.Save.UploadImage.Command(pendingScan.PublisherId, thumbnailFileName, "image/jpeg", reencodedStream), ct);
 		}
 
@@ -112,7 +110,7 @@ public sealed class CommandHandler : IRequestHandler<Command, string>
 				{
 					stitchResult = await _stitchImagesService.StitchImagesAsync(new Save.StitchImages.StitchImagesRequest(
 						new Save.StitchImages.Image(imageA.Locator, imageAReversed),
-						new Save.StitchImages.Image(uploadResult.Value, ReverseRead: false)), ct);
+						new Save.StitchImages.Image(uploadResult.Value, skipAlignment: false)), ct);
 					properties.SourceImages.Add(new ScanProperties.Image(newSourceImageId.ToString(), uploadResult.Value, true));
 				}
 				catch (NotValidException)
@@ -130,7 +128,7 @@ public sealed class CommandHandler : IRequestHandler<Command, string>
 				// returned id refers to the merged picture.
 				newImageId++;
 				var fileExtensionFromMediaType = ImageMediaTypes.GetFileExtension(request.MediaType);
-				var newFileName = $"{DateTimeOffset.UtcNow:yyyyMMdd_hhmmss}_{pendingScan.Id:N}_{newImageId}{fileExtensionFromMediaType}";
+				var newFileName = $"{DateTimeOffset.UtcNow:yyyyMMdd_HHmmss}_{pendingScan.Id:N}_{newImageId}{fileExtensionFromMediaType}";
 				uploadResult = await _mediator.Send(new Scans.Save.UploadImage.Command(pendingScan.PublisherId, newFileName, request.MediaType, new MemoryStream(stitchResult)), ct);
 
 				properties.Images.Remove(imageA);

@@ -1,0 +1,7 @@
+namespace PublisherBackend.Scans.Get.GetScans;
+
+public enum DocumentType
+{
+    Receipt,
+    QualityReceipt,
+}
