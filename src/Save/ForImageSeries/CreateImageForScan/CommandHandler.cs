@@ -48,8 +48,8 @@ public sealed class CommandHandler : IRequestHandler<Command, string>
 		var properties = JsonConvert.DeserializeObject<ScanProperties>(pendingScan.Properties)!;
 		// Ids are numeric strings; the next id is max plus one, so an empty list gives "1". A
 		// non-numeric id makes int.Parse throw.
-		var newImageId = int.Parse(properties.Images.MaxBy(image => image.Id)?.Id ?? "0") +	1 ;
-		var newSourceImageId = int.Parse(properties.SourceImages.MaxBy(image => image.Id)?.Id ?? "0") + 1;
+		var newImageId = int.Parse(properties.Images.MaxBy(image => int.Parse(image.Id))?.Id ?? "0") +	1 ;
+		var newSourceImageId = int.Parse(properties.SourceImages.MaxBy(image => int.Parse(image.Id))?.Id ?? "0") + 1;
 
 		var utcNow = DateTimeOffset.UtcNow;
 		Stream imageStream = request.FileStream;
