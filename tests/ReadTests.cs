@@ -57,7 +57,11 @@ public class ReadTests
             x.CreatedAt = March;
         });
         await host.AddScan(x => x.CreationStatus = ScanCreationStatus.NotCreated);
-        await new TestHost().AddScan();
+        using (var other = new TestHost())
+        {
+            await other.AddScan();
+        }
+
         AddReport(host, FraudReportType.Receipt, first.DocumentId!.Value.ToString("N"), "red");
         await host.Db.SaveChangesAsync();
 

@@ -1,10 +1,12 @@
 using System.Net;
 using FluentValidation;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Caching.Distributed;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using PublisherBackend.Model.Enums;
 using PublisherBackend.PlatformSending.Contracts.Scans;
+using PublisherBackend.Scans.Contracts.Cache;
 using PublisherBackend.Scans.Contracts.Save.ForQr;
 using PublisherBackend.Scenarios.Events;
 using PublisherBackend.Storage.Models;
@@ -24,6 +26,8 @@ public class SaveQrTests
     {
         using var host = new TestHost();
         var qrText = Qr.Of(type, Yesterday);
+        var cacheKey = ClearCustomerScans.CacheKey(host.CustomerId, host.PublisherId);
+        await host.Get<IDistributedCache>().SetStringAsync(cacheKey, "cached scans");
 
         var id = await host.SaveQr(type, qrText);
 
@@ -36,6 +40,7 @@ public class SaveQrTests
         Assert.Equal("test", (string)scan.AdditionalProperties["source"]!);
         Assert.Equal(id.ToString(), (string)scan.AdditionalProperties["preScanId"]!);
         Assert.Equal(new ProcessScanRequest(id, host.PublisherId), host.Published.Single());
+        Assert.Null(await host.Get<IDistributedCache>().GetStringAsync(cacheKey));
     }
 
     [Fact]

@@ -61,6 +61,8 @@ public sealed class TestHost : IDisposable
     public IReadOnlyCollection<ProcessScanRequest> Published =>
         ((InMemoryBusPublisher<ProcessScanRequest>)_provider.GetRequiredService<IBusPublisher<ProcessScanRequest>>()).Published;
 
+    public T Get<T>() where T : notnull => _scope.ServiceProvider.GetRequiredService<T>();
+
     public Task<T> Send<T>(IRequest<T> request) => _scope.ServiceProvider.GetRequiredService<IMediator>().Send(request);
 
     public Task<Guid> SaveQr(ScanType type, string qrText, string? customerId = null, bool force = false,
