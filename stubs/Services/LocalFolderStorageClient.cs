@@ -20,7 +20,7 @@ public sealed class LocalFolderStorageClient(string root) : StorageClient
     /// <summary>The file a public object address points at, or null for another address.</summary>
     public string? GetPath(string locator)
     {
-        var match = LocatorPattern.Match(locator ?? string.Empty);
+        var match = LocatorPattern.Match(locator);
         return match.Success ? GetPath(match.Groups[1].Value, match.Groups[2].Value) : null;
     }
 
