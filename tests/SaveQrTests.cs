@@ -47,12 +47,13 @@ public class SaveQrTests
     public async Task Stores_the_fiscal_fields_of_a_russian_code()
     {
         using var host = new TestHost();
-        var id = await host.SaveQr(ScanType.RussianFnsAgregated, Qr.Russian(Yesterday).Replace("&s=349.93", "&s=349.9"));
+        var id = await host.SaveQr(ScanType.RussianFnsAgregated, Qr.Russian(Yesterday).Replace("&s=349.93", "&s=349.9").Replace("&n=1", "&n=2"));
 
         var properties = JObject.Parse((await host.Db.Scans.FindAsync(id))!.Properties);
         Assert.Equal("9287440300090728", (string)properties["FiscalDriveNumber"]!);
         Assert.Equal(349.9m, (decimal)properties["TotalSum"]!);
         Assert.Contains("&s=349.90&", (string)properties["QrText"]!);
+        Assert.EndsWith("&n=2", (string)properties["QrText"]!);
     }
 
     [Fact]

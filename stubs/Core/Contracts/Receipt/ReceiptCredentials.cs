@@ -15,6 +15,9 @@ public class ReceiptCredentials
     public DateTime DateTime { get; init; }
     public decimal TotalSum { get; init; }
 
+    // The code's n (1 a sale, 2 its refund, ...); a code without n is taken as 1.
+    private string _operationType = "1";
+
     /// <summary>Throws when a field is missing or malformed.</summary>
     public static ReceiptCredentials FromQrString(string qrString)
     {
@@ -29,10 +32,11 @@ public class ReceiptCredentials
             FiscalDriveNumber = long.Parse(Required("fn")).ToString(),
             FiscalDocumentNumber = long.Parse(Required("i")).ToString(),
             FiscalSign = long.Parse(Required("fp")).ToString(),
+            _operationType = query["n"] ?? "1",
         };
     }
 
     public string ToQrString() =>
         $"t={DateTime.ToString(DateTime.Second == 0 ? DateFormats[0] : DateFormats[1], CultureInfo.InvariantCulture)}" +
-        $"&s={TotalSum.ToString("0.00", CultureInfo.InvariantCulture)}&fn={FiscalDriveNumber}&i={FiscalDocumentNumber}&fp={FiscalSign}&n=1";
+        $"&s={TotalSum.ToString("0.00", CultureInfo.InvariantCulture)}&fn={FiscalDriveNumber}&i={FiscalDocumentNumber}&fp={FiscalSign}&n={_operationType}";
 }
