@@ -165,6 +165,7 @@ public class ImageSeriesTests
         using var host = new TestHost();
         // The QR path gets no additional information from a series.
         host.Settings["scanprocessing"]!["requiredAdditionalInformation"] = new JArray();
+        host.Settings["scanprocessing"]!["imageManagement"]!["enableQrImageSearchAndRecognition"] = true;
         var id = await host.Send(new Create.Command(host.PublisherId, host.CustomerId));
         await AddPhoto(host, id, Picture(50, 50));
         var qrText = Qr.Russian(DateTime.Today);
