@@ -27,6 +27,8 @@ public static class ExampleHost
     /// </summary>
     public static ServiceCollection CreateServices(string? connectionString = null, string? storageFolder = null)
     {
+        // The module passes local, unspecified and UTC times and periods of any offset, as Npgsql before 6.0 took them.
+        AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
         connectionString ??= Environment.GetEnvironmentVariable("SCANS_DB") ?? DefaultConnectionString;
         storageFolder ??= Environment.GetEnvironmentVariable("SCANS_STORAGE") ?? Path.Combine(Path.GetTempPath(), "scans-storage");
         var settingsFile = Environment.GetEnvironmentVariable("SCANS_SETTINGS") ?? Path.Combine(AppContext.BaseDirectory, "settings.json");

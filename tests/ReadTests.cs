@@ -94,7 +94,7 @@ public class ReadTests
         }
 
         async Task<List<DateTime>> Page(Query query) =>
-            (await host.Send(query with { PublisherId = host.PublisherId })).Items.Select(x => x.CreatedAt).ToList();
+            (await host.Send(query with { PublisherId = host.PublisherId })).Items.Select(x => x.CreatedAt.ToUniversalTime()).ToList();
 
         // A page holds 10 to 100 scans, newest first unless told otherwise.
         var newest = await Page(new() { PageCount = 5 });

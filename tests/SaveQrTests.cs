@@ -8,8 +8,10 @@ using PublisherBackend.Model.Enums;
 using PublisherBackend.PlatformSending.Contracts.Scans;
 using PublisherBackend.Scans.Contracts.Cache;
 using PublisherBackend.Scans.Contracts.Save.ForQr;
+using PublisherBackend.Scans.Helpers;
 using PublisherBackend.Scenarios.Events;
 using PublisherBackend.Storage.Models;
+using GetCount = PublisherBackend.Scans.Get.GetCount;
 using ImageSeries = PublisherBackend.Scans.Contracts.Save.ForImageSeries;
 
 namespace Tests;
@@ -54,6 +56,26 @@ public class SaveQrTests
         Assert.Equal(349.9m, (decimal)properties["TotalSum"]!);
         Assert.Contains("&s=349.90&", (string)properties["QrText"]!);
         Assert.EndsWith("&n=2", (string)properties["QrText"]!);
+    }
+
+    [Fact]
+    public async Task Saves_a_local_scan_time_and_finds_it_by_scan_periods_with_any_offset()
+    {
+        using var host = new TestHost();
+        var scannedAt = DateTime.Now;
+
+        var id = await host.Send(new Command(host.PublisherId, host.CustomerId, ScanType.RussianFnsAgregated, Qr.Russian(Yesterday),
+            scannedAt, false, new JObject { ["source"] = "test" }, null));
+
+        var stored = (await host.Db.Scans.AsNoTracking().SingleAsync(x => x.Id == id)).CreatedAt;
+        Assert.Equal(scannedAt.ToUniversalTime(), stored.ToUniversalTime(), TimeSpan.FromMilliseconds(1));
+        var from = new DateTimeOffset(scannedAt).ToUniversalTime().AddHours(-1);
+        foreach (var offset in new[] { TimeSpan.Zero, TimeSpan.FromHours(3) })
+        {
+            var period = $"{from.ToOffset(offset):yyyy-MM-ddTHH:mm:sszzz}|{from.AddHours(2).ToOffset(offset):yyyy-MM-ddTHH:mm:sszzz}";
+            var periods = QueryStringParser.ParseDatePeriodsWithTz([period], "scanPeriods");
+            Assert.Equal(1, (await host.Send(new GetCount.Query { PublisherId = host.PublisherId, ScanPeriods = periods })).Count);
+        }
     }
 
     [Fact]

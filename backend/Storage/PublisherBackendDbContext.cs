@@ -13,8 +13,12 @@ public class PublisherBackendDbContext(DbContextOptions<PublisherBackendDbContex
     public DbSet<DbQrScan> QrScans => Set<DbQrScan>();
     public DbSet<FraudReport> FraudReports => Set<FraudReport>();
 
-    protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder) =>
+    protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
+    {
         configurationBuilder.Properties<JObject>().HaveConversion<JObjectToTextConverter>();
+        // Instants, also under Npgsql's legacy timestamp handling that the host turns on.
+        configurationBuilder.Properties<DateTime>().HaveColumnType("timestamp with time zone");
+    }
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
