@@ -97,10 +97,11 @@ public sealed class CommandHandler : IRequestHandler<Command, ResultElement>
                 {
                     result[receivedAdditionalProperty.Name] = receivedAdditionalProperty.Value;
                 }
-            foreach (var operationAdditionalProperty in operationResponse.AdditionalPropertiesToAdd.Properties())
-            {
-                result[operationAdditionalProperty.Name] = operationAdditionalProperty.Value;
-            }
+            if (operationResponse.AdditionalPropertiesToAdd != null)
+                foreach (var operationAdditionalProperty in operationResponse.AdditionalPropertiesToAdd.Properties())
+                {
+                    result[operationAdditionalProperty.Name] = operationAdditionalProperty.Value;
+                }
             return new ResultElement(result);
         }
         catch (Exception e)
