@@ -28,7 +28,8 @@ public class Validator : AbstractValidator<Request>
 				.Must(x =>
 				{
 					// Depends on _config set by the async rule just before, so the rules must run
-					// in this order.
+					// in this order. Each run starts from an empty list of missing names.
+					_corruptedPropertiesLst.Clear();
 					foreach (var info in _config)
 					{
 						// Each missing name is added once per run; a repeated name in the config
