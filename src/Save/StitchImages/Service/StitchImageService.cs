@@ -26,8 +26,8 @@ public sealed class StitchImageService : IStitchImagesService
         // An empty URI posts to the client's base address, so that address must be set.
         var response = await _httpClient.PostAsync(string.Empty, content, ct);
 
-        // Only 400 and 500 are mapped to errors; any other status falls through and its body is
-        // returned as the image.
+        // 400 and 500 are mapped to refusals; any other failure status throws, so only a success
+        // body is returned as the image.
         switch (response.StatusCode)
         {
             case HttpStatusCode.BadRequest:
@@ -36,6 +36,7 @@ public sealed class StitchImageService : IStitchImagesService
                 throw new NotValidException("retry");
         }
 
+        response.EnsureSuccessStatusCode();
         return await response.Content.ReadAsByteArrayAsync(ct);
     }
 }
