@@ -21,7 +21,7 @@ public sealed class LocalFolderStorageClient(string root) : StorageClient
     public string? GetPath(string locator)
     {
         var match = LocatorPattern.Match(locator);
-        return match.Success ? GetPath(match.Groups[1].Value, match.Groups[2].Value) : null;
+        return match.Success ? GetPath(match.Groups[1].Value, Uri.UnescapeDataString(match.Groups[2].Value)) : null;
     }
 
     public override async Task<Object> UploadObjectAsync(string bucket, string objectName, string contentType,

@@ -36,7 +36,7 @@ public static class TryRetrieveQrText
                 }
 
                 using var stream = new MemoryStream();
-                await storageClient.DownloadObjectAsync(match.Groups[1].Value, match.Groups[2].Value, stream, cancellationToken: ct);
+                await storageClient.DownloadObjectAsync(match.Groups[1].Value, Uri.UnescapeDataString(match.Groups[2].Value), stream, cancellationToken: ct);
 
                 var qrText = Decode(stream.ToArray());
                 var type = qrText is null ? null : GetScanType(qrText);

@@ -27,7 +27,7 @@ public sealed class CommandHandler : AsyncRequestHandler<Command>
         }
 
         string bucket = match.Groups[1].Value;
-        string pathInBucket = match.Groups[2].Value;
+        string pathInBucket = Uri.UnescapeDataString(match.Groups[2].Value);
 
         var storageClient = await _googleStorageClient.CreateAsync(request.PublisherId);
 

@@ -36,8 +36,8 @@ public sealed class CommandHandler(IGoogleStorageClient googleStorageClient, ICo
 			);
 
 		// Builds the public address of the uploaded object, which the PublicRead ACL makes
-		// readable.
-		var fileUri = string.Format(FileUriTemplate, contentManager.BucketName + "/" + resultingImageName);
+		// readable; each part of the name is escaped.
+		var fileUri = string.Format(FileUriTemplate, contentManager.BucketName + "/" + Uri.EscapeDataString(resultingImageName).Replace("%2F", "/"));
 		return new Locator(fileUri);
 	}
 
