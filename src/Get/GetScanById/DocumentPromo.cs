@@ -59,15 +59,15 @@ public class DocumentPromo
             
             foreach (var discardedCode in discardedItem.Codes)
             {
-                // The rejected code is compared against CampaignProductCode, but a newly created
-                // entry stores it in Code instead.
-                JoinOrAppend(itemCampaign.Codes, x => x.FirstOrDefault(c => c.CampaignProductCode == discardedCode.Code), discardedCode);
+                // The rejected code is compared against CampaignProductCode, or against Code for an
+                // entry created here from a rejected code.
+                JoinOrAppend(itemCampaign.Codes, x => x.FirstOrDefault(c => (c.CampaignProductCode ?? c.Code) == discardedCode.Code), discardedCode);
             }
         }
 
         foreach (var discardedCode in discardedDocPromo.ReceiptCampaigns)
         {
-            JoinOrAppend(ReceiptCampaigns, x => x.FirstOrDefault(c => c.CampaignProductCode == discardedCode.Code), discardedCode);
+            JoinOrAppend(ReceiptCampaigns, x => x.FirstOrDefault(c => (c.CampaignProductCode ?? c.Code) == discardedCode.Code), discardedCode);
         }
         
         return this;

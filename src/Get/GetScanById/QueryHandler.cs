@@ -125,7 +125,7 @@ public class QueryHandler : IRequestHandler<Query, ScanDto>
             }
             
             // Properties is JSON holding the scanned QR text; without it no search is possible.
-            var scanProperties = JsonConvert.DeserializeObject<ScanProperties>(scan.Properties);
+            var scanProperties = scan.Properties == null ? null : JsonConvert.DeserializeObject<ScanProperties>(scan.Properties);
 
             if (scanProperties == null || string.IsNullOrWhiteSpace(scanProperties.QrText))
             {
