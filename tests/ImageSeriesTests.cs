@@ -117,9 +117,14 @@ public class ImageSeriesTests
     public async Task Deletes_an_image_and_its_file()
     {
         using var host = new TestHost();
+        host.Settings["imageManagement"]!["contentManager"]!["publisherPathPrefix"] = "publisher 1#";
         var id = await host.Send(new Create.Command(host.PublisherId, host.CustomerId));
         var imageId = await AddPhoto(host, id, Picture(20, 20));
-        var path = host.Storage.GetPath((await Properties(host, id)).Images.Single().Locator)!;
+        var locator = (await Properties(host, id)).Images.Single().Locator;
+        // The object's name stands escaped in its address.
+        Assert.Contains("/publisher%201%23/scans/", locator);
+        var path = host.Storage.GetPath(locator)!;
+        Assert.True(File.Exists(path));
 
         await host.Send(new DeleteImageFromScan.Command(id, host.PublisherId, imageId));
 
@@ -202,6 +207,14 @@ public class ImageSeriesTests
         var service = new StitchImageService(new HttpClient(new Responder(status)) { BaseAddress = new Uri("http://127.0.0.1:5082/stitch") });
 
         Assert.Equal(error, await TestHost.Refusal(() => service.StitchImagesAsync(new StitchImagesRequest(new Image("a"), new Image("b")))));
+    }
+
+    [Fact]
+    public async Task Other_stitching_service_failures_are_not_taken_for_an_image()
+    {
+        var service = new StitchImageService(new HttpClient(new Responder(HttpStatusCode.ServiceUnavailable, "busy")) { BaseAddress = new Uri("http://127.0.0.1:5082/stitch") });
+
+        await Assert.ThrowsAsync<HttpRequestException>(() => service.StitchImagesAsync(new StitchImagesRequest(new Image("a"), new Image("b"))));
     }
 
     [Fact]

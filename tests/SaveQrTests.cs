@@ -5,6 +5,7 @@ using Microsoft.Extensions.Caching.Distributed;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using PublisherBackend.Model.Enums;
+using PublisherBackend.ConfigHub.Client;
 using PublisherBackend.PlatformSending.Contracts.Scans;
 using PublisherBackend.Scans.Contracts.Cache;
 using PublisherBackend.Scans.Contracts.Save.ForQr;
@@ -12,6 +13,7 @@ using PublisherBackend.Scans.Helpers;
 using PublisherBackend.Scenarios.Events;
 using PublisherBackend.Storage.Models;
 using GetCount = PublisherBackend.Scans.Get.GetCount;
+using RequiredInformation = PublisherBackend.Scans.Save.Validation.RequiredAdditionalInformation;
 using ImageSeries = PublisherBackend.Scans.Contracts.Save.ForImageSeries;
 
 namespace Tests;
@@ -111,6 +113,10 @@ public class SaveQrTests
             pendingScan: new PendingScanInfo(Guid.Empty, new ImageSeries.ScanProperties([], [], null))));
         await Assert.ThrowsAsync<ValidationException>(() => host.SaveQr(ScanType.RussianFnsAgregated, qrText,
             pendingScan: new PendingScanInfo(Guid.NewGuid(), null!)));
+        // One validator instance judges each request on its own.
+        var validator = new RequiredInformation.Validator(host.Get<IConfigHubClient>());
+        Assert.False((await validator.ValidateAsync(new RequiredInformation.Request(host.PublisherId, new JObject()))).IsValid);
+        Assert.True((await validator.ValidateAsync(new RequiredInformation.Request(host.PublisherId, new JObject { ["source"] = "x" }))).IsValid);
     }
 
     [Fact]
@@ -170,6 +176,17 @@ public class SaveQrTests
     {
         using var host = new TestHost();
         host.Settings["events"] = new JArray();
+
+        var id = await host.SaveQr(ScanType.RussianFnsAgregated, Qr.Russian(Yesterday));
+
+        Assert.Equal(new JObject { ["source"] = "test" }.ToString(), (await host.Db.Scans.FindAsync(id))!.AdditionalProperties.ToString());
+    }
+
+    [Fact]
+    public async Task Keeps_the_request_properties_when_the_operation_adds_none()
+    {
+        using var host = new TestHost(services => services.AddHttpClient(OperationHttpClientExtensions.ClientName)
+            .ConfigurePrimaryHttpMessageHandler(() => new Responder(HttpStatusCode.OK, "{}")));
 
         var id = await host.SaveQr(ScanType.RussianFnsAgregated, Qr.Russian(Yesterday));
 
