@@ -182,11 +182,13 @@ public class SaveQrTests
         Assert.Equal(new JObject { ["source"] = "test" }.ToString(), (await host.Db.Scans.FindAsync(id))!.AdditionalProperties.ToString());
     }
 
-    [Fact]
-    public async Task Keeps_the_request_properties_when_the_operation_adds_none()
+    [Theory]
+    [InlineData("{}")]
+    [InlineData("")]
+    public async Task Keeps_the_request_properties_when_the_operation_adds_none(string body)
     {
         using var host = new TestHost(services => services.AddHttpClient(OperationHttpClientExtensions.ClientName)
-            .ConfigurePrimaryHttpMessageHandler(() => new Responder(HttpStatusCode.OK, "{}")));
+            .ConfigurePrimaryHttpMessageHandler(() => new Responder(HttpStatusCode.OK, body)));
 
         var id = await host.SaveQr(ScanType.RussianFnsAgregated, Qr.Russian(Yesterday));
 

@@ -83,7 +83,7 @@ public sealed class CommandHandler : IRequestHandler<Command, ResultElement>
             var operationResponse = JsonConvert.DeserializeObject<NewScanReceivedOperationResponse>(
                 await response.Content.ReadAsStringAsync(ct));
             // Even a 2xx response counts as failed when the body holds a non-blank error message.
-            if (!string.IsNullOrWhiteSpace(operationResponse.ErrorMessage))
+            if (!string.IsNullOrWhiteSpace(operationResponse?.ErrorMessage))
                 throw new OperationNotExecutedException(
                     $"Operation '{NewScanReceivedOperationType}' for publisher '{request.PublisherId}', customer '{request.CustomerId}' executed with " +
                     $"not success: '{operationResponse.ErrorMessage}'. Operation body: {JsonConvert.SerializeObject(operation)}.");
@@ -97,7 +97,7 @@ public sealed class CommandHandler : IRequestHandler<Command, ResultElement>
                 {
                     result[receivedAdditionalProperty.Name] = receivedAdditionalProperty.Value;
                 }
-            if (operationResponse.AdditionalPropertiesToAdd != null)
+            if (operationResponse?.AdditionalPropertiesToAdd != null)
                 foreach (var operationAdditionalProperty in operationResponse.AdditionalPropertiesToAdd.Properties())
                 {
                     result[operationAdditionalProperty.Name] = operationAdditionalProperty.Value;
