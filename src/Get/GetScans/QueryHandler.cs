@@ -123,9 +123,9 @@ public class QueryHandler(
             .Select(x =>
             {
                 var scanProperties = JsonConvert.DeserializeObject<ScanProperties>(x.Properties);
-                return (Id: x.Id, DocumentId: x.DocumentId!.Value, QrTest: scanProperties?.QrText);
+                return (Id: x.Id, DocumentId: x.DocumentId!.Value, QrText: scanProperties?.QrText);
             })
-            .Where(x => !string.IsNullOrWhiteSpace(x.QrTest))
+            .Where(x => !string.IsNullOrWhiteSpace(x.QrText))
             .ToArray();
 
         // Skips the QR lookup request entirely when no failed scan carries QR text.
@@ -134,14 +134,14 @@ public class QueryHandler(
         
         var documentsBaseQrResult = await mediator
             .Send(
-                new GetDocumentsBaseQr.Query(invalidScansWithQr.Select(x => x.QrTest).ToArray()),
+                new GetDocumentsBaseQr.Query(invalidScansWithQr.Select(x => x.QrText).ToArray()),
                 cancellationToken);
 
         foreach(var invalidScansWithQrElement in invalidScansWithQr)
         {
             // The first QR result with the same text is used. If two scans share a document id,
             // the first one added keeps the entry, because Add would throw on a duplicate key.
-            var element = documentsBaseQrResult.FirstOrDefault(x => x.QrText == invalidScansWithQrElement.QrTest);
+            var element = documentsBaseQrResult.FirstOrDefault(x => x.QrText == invalidScansWithQrElement.QrText);
             if (element is not null && !result.ContainsKey(invalidScansWithQrElement.DocumentId))
                 result.Add(invalidScansWithQrElement.DocumentId, element.Document);
         }
