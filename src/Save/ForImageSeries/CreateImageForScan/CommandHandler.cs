@@ -60,9 +60,9 @@ public sealed class CommandHandler : IRequestHandler<Command, string>
 		if (request.MediaType != "image/jpeg")
 		{
 			imageStream.Seek(0, SeekOrigin.Begin);
-			using var reencoded = SKData.Create(imageStream);
-			using var reencodedImage = SKImage.FromEncodedData(reencoded);
-			using SKData reencodedData = reencodedImage.Encode(SKEncodedImageFormat.Jpeg, quality: 90);
+			using var sourceData = SKData.Create(imageStream);
+			using var sourceImage = SKImage.FromEncodedData(sourceData);
+			using SKData reencodedData = sourceImage.Encode(SKEncodedImageFormat.Jpeg, quality: 90);
 			await using Stream reencodedStream = reencodedData.AsStream();
 			uploadResult = await _mediator.Send(new Scans.Save.UploadImage.Command(pendingScan.PublisherId, uploadFileName, "image/jpeg", reencodedStream), ct);
 		}
@@ -74,16 +74,16 @@ public sealed class CommandHandler : IRequestHandler<Command, string>
 		// Rewinds the request stream, which the upload consumed, so the thumbnail is decoded from
 		// the start.
 		imageStream.Seek(0, SeekOrigin.Begin);
-		using (var reencoded = SKData.Create(imageStream))
-		using (var skCodec = SKCodec.Create(reencoded))
+		using (var sourceData = SKData.Create(imageStream))
+		using (var skCodec = SKCodec.Create(sourceData))
 		{
 			// Keeps the aspect ratio at 100 px wide; a 2000x1500 photo gives scale 0.05 and a
 			// 100x75 thumbnail.
 			var scale = ThumbnailWidth / (float)skCodec.Info.Width;
-			using var destinationImageScaled = SKBitmap.Decode(skCodec);
-			using var thumbnailBitmap = destinationImageScaled.Resize(new SKImageInfo(ThumbnailWidth, (int)(skCodec.Info.Height * scale)), SKFilterQuality.High);
-			using var img = SKImage.FromBitmap(thumbnailBitmap);
-			using var reencodedData = img.Encode(SKEncodedImageFormat.Jpeg, quality: 90);
+			using var sourceBitmap = SKBitmap.Decode(skCodec);
+			using var thumbnailBitmap = sourceBitmap.Resize(new SKImageInfo(ThumbnailWidth, (int)(skCodec.Info.Height * scale)), SKFilterQuality.High);
+			using var thumbnailImage = SKImage.FromBitmap(thumbnailBitmap);
+			using var reencodedData = thumbnailImage.Encode(SKEncodedImageFormat.Jpeg, quality: 90);
 			await using Stream reencodedStream = reencodedData.AsStream();
 			var thumbnailFileName = $"{utcNow:yyyyMMdd_HHmmss}_{pendingScan.Id:N}_{newImageId}.100x.jpg";
 			_ = await _mediator.Send(new Scans.Save.UploadImage.Command(pendingScan.PublisherId, thumbnailFileName, "image/jpeg", reencodedStream), ct);
