@@ -67,7 +67,7 @@ public sealed class CommandHandler : AsyncRequestHandler<Command>
             throw new NotValidException(new ValidationFailure("Images", "missing"));
         }
 
-        var imageManagement = await this.configHub.GetValue<ImageManagementConfig>("scanprocessing.imageManagement", request.PublisherId);
+        var imageManagement = await this.configHub.GetValue<ImageManagementConfig>(ImageManagementConfig.ConfigPath, request.PublisherId);
 
         // A missing config entry or missing flag counts as disabled, so the regular image-series
         // path runs.

@@ -85,11 +85,11 @@ public sealed class CommandHandler : IRequestHandler<Command, string>
 			using var thumbnailImage = SKImage.FromBitmap(thumbnailBitmap);
 			using var reencodedData = thumbnailImage.Encode(SKEncodedImageFormat.Jpeg, quality: 90);
 			await using Stream reencodedStream = reencodedData.AsStream();
-			var thumbnailFileName = $"{utcNow:yyyyMMdd_HHmmss}_{pendingScan.Id:N}_{newImageId}.100x.jpg";
+			var thumbnailFileName = $"{utcNow:yyyyMMdd_HHmmss}_{pendingScan.Id:N}_{newImageId}.{ThumbnailWidth}x.jpg";
 			_ = await _mediator.Send(new Scans.Save.UploadImage.Command(pendingScan.PublisherId, thumbnailFileName, "image/jpeg", reencodedStream), ct);
 		}
 
-		var imageConfig = await _configHub.GetValue<ImageManagementConfig>("scanprocessing.imageManagement", request.PublisherId);
+		var imageConfig = await _configHub.GetValue<ImageManagementConfig>(ImageManagementConfig.ConfigPath, request.PublisherId);
 		if (imageConfig.IsStitchImagesEnabled)
 		{
 			// Stitching keeps at most one combined image, so an existing count above one is
