@@ -10,7 +10,7 @@ public static class ProcessingStatusMapper
     {
         if (status == ProcessingStatus.InProcess)
         {
-            return default(RProcessingStatus?);
+            return null;
         }
 
         return (RProcessingStatus?)status;

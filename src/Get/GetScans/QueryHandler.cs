@@ -1,7 +1,6 @@
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
-using PublisherBackend.Extensions;
 using PublisherBackend.Platform.Contracts.Receipt;
 using PublisherBackend.Scans.Contracts;
 using PublisherBackend.Scans.Contracts.Save.ForQr.RussianFns;
@@ -55,7 +54,7 @@ public class QueryHandler(
             _ => scans.OrderByDescending(x => x.CreatedAt)
         };
 
-        var (pageIndex, pageSize) = request.As<IPageableRequest>().GetNormalizedValues();
+        var (pageIndex, pageSize) = request.GetNormalizedValues();
 
         // The page index is zero-based here. For example, page 2 with size 20 skips 40 rows and
         // takes 20.

@@ -126,7 +126,7 @@ public record ScanPageItem(
             fiscalDocumentNumber,
             document?.Currency,
             cashback,
-            ProcessingStatusMapper.Map(dbScan.ProcessingStatus!),
+            ProcessingStatusMapper.Map(dbScan.ProcessingStatus),
             dbScan.ScanType,
             string.IsNullOrEmpty(dbScan.Properties)
                 ? null

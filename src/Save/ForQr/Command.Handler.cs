@@ -219,7 +219,7 @@ public class CommandHandler: IRequestHandler<Command, Guid> {
     }
 
     var legacyQrScan = new DbQrScan(
-      ((PublisherBackend.Scans.Contracts.QrScanProperties)credentials).QrText,
+      credentials.QrText,
       scan.CustomerId,
       credentials.FiscalDriveNumber,
       credentials.FiscalDocumentNumber,
