@@ -142,7 +142,6 @@ public sealed class CommandHandler : AsyncRequestHandler<Command>
 
     private async Task<bool> TryCreateScanWithQrText(PendingScan pendingScan, ScanProperties properties, CancellationToken cancellationToken)
     {
-        var isSuccess = false;
         // When no QR text is found, the pending scan is left untouched so the caller can fall back
         // to the regular path.
         var tryRetrieveQrTextResult = await this.mediator.Send(new TryRetrieveQrText.Command(pendingScan.PublisherId, properties), cancellationToken);
@@ -154,9 +153,9 @@ public sealed class CommandHandler : AsyncRequestHandler<Command>
             this.dbContext.PendingScans.Remove(pendingScan);
             await this.dbContext.SaveChangesAsync();
 
-            isSuccess = true;
+            return true;
         }
 
-        return isSuccess;
+        return false;
     }
 }

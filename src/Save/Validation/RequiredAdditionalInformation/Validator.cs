@@ -18,8 +18,7 @@ public class Validator : AbstractValidator<Request>
 				.Cascade(CascadeMode.Stop)
 				.MustAsync(async (x, ct) =>
 				{
-					var result = await configHub.GetValue<List<Contracts.Save.Options.RequiredAdditionalInformation>>("scanprocessing.requiredAdditionalInformation", x.PublisherId, false);
-					_config = result;
+					_config = await configHub.GetValue<List<Contracts.Save.Options.RequiredAdditionalInformation>>("scanprocessing.requiredAdditionalInformation", x.PublisherId, false);
 					// A publisher with no required entries passes even when AdditionalInformation
 					// is null.
 					return _config.Any() ? x.AdditionalInformation != null : true;
