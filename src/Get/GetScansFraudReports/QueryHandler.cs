@@ -22,7 +22,7 @@ public class QueryHandler(IMediator mediator) : IRequestHandler<Query, List<Resu
         var customerIds = new List<string>();
         var documentIds = new List<string>();
         var fiscalDriveNumbers = new List<string>();
-        var innListForReceiptQrCode = new List<string>();
+        var userInns = new List<string>();
         foreach (var scanWithDocument in request.ScansWithDocuments)
         {
             var scan = scanWithDocument.Scan;
@@ -43,16 +43,16 @@ public class QueryHandler(IMediator mediator) : IRequestHandler<Query, List<Resu
                 // blank values are skipped.
                 var fiscalDriveNumber =
                     (string)document?.Properties.GetValueOrDefault("fiscalDriveNumber");
-                var innListFromReceipt = (string)document?.Properties.GetValueOrDefault("userInn");
+                var userInn = (string)document?.Properties.GetValueOrDefault("userInn");
 
                 if (!string.IsNullOrWhiteSpace(fiscalDriveNumber))
                 {
                     fiscalDriveNumbers.Add(fiscalDriveNumber);
                 }
 
-                if (!string.IsNullOrWhiteSpace(innListFromReceipt))
+                if (!string.IsNullOrWhiteSpace(userInn))
                 {
-                    innListForReceiptQrCode.Add(innListFromReceipt);
+                    userInns.Add(userInn);
                 }
             }
         }
@@ -74,9 +74,9 @@ public class QueryHandler(IMediator mediator) : IRequestHandler<Query, List<Resu
             identifierGroups.Add(FraudReportEntityType.FiscalDriveNumber, fiscalDriveNumbers);
         }
 
-        if (innListForReceiptQrCode.NotEmpty())
+        if (userInns.NotEmpty())
         {
-            identifierGroups.Add(FraudReportEntityType.Inn, innListForReceiptQrCode);
+            identifierGroups.Add(FraudReportEntityType.Inn, userInns);
         }
 
         return await mediator.Send(
