@@ -42,32 +42,6 @@ public sealed partial record Query : GetScansFilter, IRequest<IPageableReadOnlyC
 	}
 
 	/// <summary>
-	/// Overrides the record's generated member printing so paging, sort and visibility values
-	/// appear after the base filter members, with a separator only when the base printed something.
-	/// </summary>
-	protected override bool PrintMembers(StringBuilder builder)
-	{
-		if (base.PrintMembers(builder))
-			builder.Append(", ");
-
-		builder.Append("Page = ");
-		builder.Append(Page.ToString());
-		builder.Append(", ");
-		builder.Append("PageCount = ");
-		builder.Append(PageCount.ToString());
-		builder.Append(", ");
-		builder.Append("SortBy = ");
-		builder.Append(SortBy.ToString());
-		builder.Append(", ");
-		builder.Append("SortDirection = ");
-		builder.Append(SortDirection.ToString());
-		builder.Append(", ");
-		builder.Append("VisibilityModifier = ");
-		builder.Append(VisibilityModifier.ToString());
-		return true;
-	}
-
-	/// <summary>
 	/// Bounds the page size to 10..100, defaulting to 100.
 	/// </summary>
 	uint IPageableRequest.MinPageCount => 10;
