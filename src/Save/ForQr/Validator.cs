@@ -15,16 +15,11 @@ namespace PublisherBackend.Scans.Save.ForQr;
 /// </summary>
 public class Validator : AbstractValidator<Command>
 {
-	private readonly Dictionary<string, string> _corruptedPropertiesLst;
-	private List<RequiredAdditionalInformation> _config;
-	
 	/// <summary>
 	/// Создаёт экземпляр валидатора параметров запроса скана
 	/// </summary>
 	public Validator(IConfigHubClient configHub)
 	{
-		_corruptedPropertiesLst = new Dictionary<string, string>();
-		
 		// An empty or missing QR text fails with the message "missing", and the stop cascade keeps
 		// any later rule on this property from running.
 		RuleFor(x => x.QrText).Cascade(CascadeMode.Stop).NotEmpty().WithMessage("missing");
